@@ -55,6 +55,8 @@ namespace Moms_OpsMgr
         private void InitializeComponent()
         {
             this.ServiceName = "Systemwalker OpsMgr Adapter";
+            this.CanPauseAndContinue = true;
+            this.CanShutdown = true;
         }
 
         /// <summary> 
