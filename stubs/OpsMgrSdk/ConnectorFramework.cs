@@ -103,7 +103,7 @@ namespace Microsoft.EnterpriseManagement.ConnectorFramework
 
         public bool Initialized
         {
-            get { return XmlConvert.ToBoolean(Store.Find(store.Load(), "Connector", Id).GetAttribute("Initialized")); }
+            get { return isInitialized(store.Load()); }
         }
 
         public void Initialize()
@@ -149,11 +149,16 @@ namespace Microsoft.EnterpriseManagement.ConnectorFramework
 
         XmlNodeList initializedAlerts(XmlDocument doc)
         {
-            if (!XmlConvert.ToBoolean(Store.Find(doc, "Connector", Id).GetAttribute("Initialized")))
+            if (!isInitialized(doc))
             {
                 throw new ConnectorInvalidException("Connector \"" + Name + "\" is not initialized.");
             }
             return doc.DocumentElement.SelectNodes("Alert[@ConnectorId='" + Id + "']");
+        }
+
+        bool isInitialized(XmlDocument doc)
+        {
+            return XmlConvert.ToBoolean(Store.Find(doc, "Connector", Id).GetAttribute("Initialized"));
         }
 
         void setInitialized(bool initialized)
