@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Microsoft.EnterpriseManagement.ConnectorFramework;
+using Microsoft.Win32;
 using Moms_OpsMgr;
 using Xunit;
 
@@ -26,6 +28,63 @@ namespace Tests
             return TestEnvironment.Posts(alertId, posts);
         }
 
+        /// <summary>Runs the action with opapost2.exe gone from the agent's folder.</summary>
+        static void WithoutCommand(Action action)
+        {
+            string command = Path.Combine(Path.GetDirectoryName(TestEnvironment.OpapostLog), "opapost2.exe");
+            File.Move(command, command + ".away");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                File.Move(command + ".away", command);
+            }
+        }
+
+        /// <summary>Runs the action with no agent key under Wow6432Node, as on a 32-bit system.</summary>
+        static void WithoutAgentKey(Action action)
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node\Pelvitia");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                TestEnvironment.SetAgentPath(TestEnvironment.AgentKey);
+            }
+        }
+
+        /// <summary>
+        /// Starts the service as the README does, runs the action once it has polled, and tells
+        /// whether the service ended within 30 seconds; else it is killed.
+        /// </summary>
+        static bool RunService(Action whilePolling)
+        {
+            string log = TestEnvironment.InstallDir + "OpsMgrAdapterLog.txt";
+            File.Delete(log);
+            ProcessStartInfo start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + TestEnvironment.Root
+                + "/Systemwalker OpsMgr Adapter.lock\" \"-d:" + TestEnvironment.BinDir + "\" moms_adapter.exe");
+            start.UseShellExecute = false;
+            using (Process service = Process.Start(start))
+            {
+                for (int wait = 0; wait < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Alert count")); wait++)
+                {
+                    Thread.Sleep(100);
+                }
+                whilePolling();
+                bool ended = service.WaitForExit(30000);
+                if (!ended)
+                {
+                    service.Kill();
+                    File.Delete(TestEnvironment.Root + "/Systemwalker OpsMgr Adapter.lock");
+                }
+                return ended;
+            }
+        }
+
         [Fact]
         public void NewAlertIsRaisedOnceAndItsIdKeptUntilItIsClosed()
         {
@@ -46,6 +105,47 @@ namespace Tests
             posts = Forward(connector, id, 2);
             Assert.Equal("0x8100", posts[1][15]);
             Assert.False(TestEnvironment.IdKept(id));
+        }
+
+        [Fact]
+        public void AlertWhoseCommandCannotStartIsLeftForTheNextPoll()
+        {
+            MonitoringConnector connector = TestEnvironment.NewConnector();
+            Guid id = TestEnvironment.RaiseAlert(connector.Id, "Disk full", null, "Error", 0);
+
+            WithoutCommand(() => Forward(connector, id, 0));
+
+            Assert.False(TestEnvironment.IdKept(id));
+            Assert.Single(connector.GetMonitoringAlerts());
+            Assert.Single(Forward(connector, id, 1));
+            Assert.True(TestEnvironment.IdKept(id));
+
+            TestEnvironment.Reforward(id, 255);
+            WithoutCommand(() => Forward(connector, id, 0));
+
+            Assert.True(TestEnvironment.IdKept(id));
+            Assert.Equal("0x8100", Forward(connector, id, 2)[1][15]);
+            Assert.False(TestEnvironment.IdKept(id));
+        }
+
+        [Fact]
+        public void AgentKeyIsFoundUnderSoftwareOnA32BitSystem()
+        {
+            MonitoringConnector connector = TestEnvironment.NewConnector();
+            Guid id = TestEnvironment.RaiseAlert(connector.Id, "Disk full", null, "Error", 0);
+
+            WithoutAgentKey(() =>
+            {
+                TestEnvironment.SetAgentPath(@"SOFTWARE\Pelvitia\MpWalker\CurrentVersion\MpOpagt\");
+                try
+                {
+                    Assert.Single(Forward(connector, id, 1));
+                }
+                finally
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Pelvitia\MpWalker");
+                }
+            });
         }
 
         [Fact]
@@ -125,9 +225,10 @@ namespace Tests
         {
             TestEnvironment.EnsureAdapterConnector();
             Monitoring monitoring = new Monitoring();
+            monitoring.switchOn();
             Thread loop = new Thread(monitoring.start);
             loop.Start();
-            for (int wait = 0; wait < 100 && !monitoring.getSwitch(); wait++)
+            for (int wait = 0; wait < 100 && monitoring.getServEndFlag(); wait++)
             {
                 Thread.Sleep(100);
             }
@@ -140,26 +241,66 @@ namespace Tests
         }
 
         [Fact]
+        public void SwitchOffDuringTheConnectorLookupEndsItWithoutPolling()
+        {
+            TestEnvironment.EnsureAdapterConnector();
+            TestEnvironment.RunTool("-c", TestEnvironment.ConnectorName);
+            Monitoring monitoring = new Monitoring();
+            monitoring.switchOn();
+            Thread loop = new Thread(monitoring.start);
+            loop.Start();
+            Thread.Sleep(1000);
+
+            monitoring.switchOff();
+            TestEnvironment.RunTool("-s", TestEnvironment.ConnectorName);
+
+            Assert.True(loop.Join(15000));
+            Assert.False(monitoring.getSwitch());
+        }
+
+        [Fact]
         public void ServiceStopsItselfWithEvent8WhenItsConnectorIsUninitialized()
         {
             TestEnvironment.EnsureAdapterConnector();
             int before = TestEnvironment.Events("Systemwalker OpsMgr Connector", 8);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + TestEnvironment.Root
-                + "/Systemwalker OpsMgr Adapter.lock\" \"-d:" + TestEnvironment.BinDir + "\" moms_adapter.exe");
-            start.UseShellExecute = false;
-            using (Process service = Process.Start(start))
-            {
-                string log = TestEnvironment.InstallDir + "OpsMgrAdapterLog.txt";
-                for (int wait = 0; wait < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Alert count")); wait++)
-                {
-                    Thread.Sleep(100);
-                }
 
-                TestEnvironment.RunTool("-u", TestEnvironment.ConnectorName);
-
-                Assert.True(service.WaitForExit(30000));
-            }
+            Assert.True(RunService(() => TestEnvironment.RunTool("-u", TestEnvironment.ConnectorName)));
             Assert.Equal(before + 1, TestEnvironment.Events("Systemwalker OpsMgr Connector", 8));
+        }
+
+        [Fact]
+        public void ServiceStopsItselfWithEvent99OnAnUnknownError()
+        {
+            TestEnvironment.EnsureAdapterConnector();
+            TestEnvironment.RaiseAlert(TestEnvironment.Connectors.GetMonitoringConnectors().Single(connector => connector.Name == TestEnvironment.ConnectorName).Id,
+                "Disk full", null, "Error", 0);
+            int before = TestEnvironment.Events("Systemwalker OpsMgr Connector", 99);
+
+            WithoutAgentKey(() => Assert.True(RunService(() => { })));
+            Assert.Equal(before + 1, TestEnvironment.Events("Systemwalker OpsMgr Connector", 99));
+        }
+
+        [Fact]
+        public void StopDuringAnSdkOutageEndsTheServiceAtOnce()
+        {
+            TestEnvironment.EnsureAdapterConnector();
+            string away = TestEnvironment.StorePath + ".away";
+
+            bool ended;
+            try
+            {
+                ended = RunService(() =>
+                {
+                    File.Move(TestEnvironment.StorePath, away);
+                    Thread.Sleep(2500);
+                    Process.Start("NET", "STOP \"Systemwalker OpsMgr Adapter\"").Dispose();
+                });
+            }
+            finally
+            {
+                File.Move(away, TestEnvironment.StorePath);
+            }
+            Assert.True(ended);
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Tests
     static class TestEnvironment
     {
         internal const string ConnectorName = "Systemwalker OpsMgr Connector";
+        internal const string AgentKey = @"SOFTWARE\Wow6432Node\Pelvitia\MpWalker\CurrentVersion\MpOpagt\";
         internal static readonly string BinDir = Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location);
         internal static readonly string Root = Path.Combine(Path.GetTempPath(), "moms-tests-" + Guid.NewGuid().ToString("N"));
         internal static readonly string InstallDir = Path.Combine(Root, "install") + "/";
@@ -40,14 +41,20 @@ namespace Tests
             {
                 key.SetValue("OpsMgr_Path", InstallDir + "<END>");
             }
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Wow6432Node\Pelvitia\MpWalker\CurrentVersion\MpOpagt\"))
-            {
-                key.SetValue("PathName", Path.Combine(Root, "opagt"));
-            }
+            SetAgentPath(AgentKey);
             Connectors = new ManagementGroup("localhost").GetConnectorFrameworkAdministration();
         }
 
         internal static void Ensure() { }
+
+        /// <summary>Writes the opapost2 agent's install folder under the key, as the agent's setup does.</summary>
+        internal static void SetAgentPath(string key)
+        {
+            using (RegistryKey agent = Registry.LocalMachine.CreateSubKey(key))
+            {
+                agent.SetValue("PathName", Path.Combine(Root, "opagt"));
+            }
+        }
 
         internal static void WriteSettings(params string[] lines)
         {

@@ -90,22 +90,26 @@ namespace Moms_OpsMgr
 
             // Alerts are acknowledged only after every one has been passed to sendOpapost, so an
             // exception mid-loop leaves the whole batch unacknowledged and it is returned again
-            // next poll.
+            // next poll. An alert whose command could not be started is not acknowledged either.
             if (connectorMonitoringAlerts.Count > 0)
             {
+                List<ConnectorMonitoringAlert> sentAlerts = new List<ConnectorMonitoringAlert>();
                 for (int i = 0; i < connectorMonitoringAlerts.Count; i++)
                 {
                     MonitoringAlert monitoringAlert;
                     monitoringAlert = connectorMonitoringAlerts[i];
-                    sendOpapost(monitoringAlert);
+                    if (! sendOpapost(monitoringAlert)) sentAlerts.Add(connectorMonitoringAlerts[i]);
                 }
-                log.write(DateTime.Now + " GetAlert       : AcknowledgeMonitoringAlerts " + connectorMonitoringAlerts.Count.ToString() + " alert(s) \r\n");
-                monitoringConnector.AcknowledgeMonitoringAlerts(connectorMonitoringAlerts);
+                log.write(DateTime.Now + " GetAlert       : AcknowledgeMonitoringAlerts " + sentAlerts.Count.ToString() + " alert(s) \r\n");
+                monitoringConnector.AcknowledgeMonitoringAlerts(sentAlerts.AsReadOnly());
                 log.write(DateTime.Now + " GetAlert       : AcknowledgeMonitoringAlerts ... OK \r\n");
             }
         }
 
-        private void sendOpapost(MonitoringAlert alert)
+        /// <summary>
+        /// Returns true when a command could not be started; the alert's id is then left as it was.
+        /// </summary>
+        private bool sendOpapost(MonitoringAlert alert)
         {
             OpapostSettings opapostSettings = new OpapostSettings();
             StringBuilder sendMessage = new StringBuilder();
@@ -211,8 +215,9 @@ namespace Moms_OpsMgr
                     sendMessage3.Append("\"0x0000\" ");
                     sendMessage3.Append(sendMessage2.ToString());
                     bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
-                    idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
+                    if (! resultOpapost) idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
+                    return resultOpapost;
                 }
             }
             else if (alert.ResolutionState == ResolutionStateClosed)
@@ -225,8 +230,9 @@ namespace Moms_OpsMgr
                     sendMessage3.Append("\"0x8100\" ");
                     sendMessage3.Append(sendMessage2.ToString());
                     bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
-                    idData.remove(idString);
+                    if (! resultOpapost) idData.remove(idString);
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
+                    return resultOpapost;
                 }
                 else
                 {
@@ -243,8 +249,9 @@ namespace Moms_OpsMgr
                     sendMessage3.Append(sendMessage.ToString());
                     sendMessage3.Append("\"0x8100\" ");
                     sendMessage3.Append(sendMessage2.ToString());
-                    resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    resultOpapost |= commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
+                    return resultOpapost;
                 }
             }
             else if (alert.ResolutionState != ResolutionStateNew && alert.ResolutionState != ResolutionStateClosed)
@@ -255,10 +262,12 @@ namespace Moms_OpsMgr
                     sendMessage3.Append("\"0x0000\" ");
                     sendMessage3.Append(sendMessage2.ToString());
                     bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
-                    idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
+                    if (! resultOpapost) idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
+                    return resultOpapost;
                 }
             }
+            return false;
         }
 
         /// <summary>
@@ -276,6 +285,7 @@ namespace Moms_OpsMgr
                 sendMessageProcessInfo.RedirectStandardInput = false;
                 sendMessageProcessInfo.RedirectStandardOutput = false;
                 Process p = Process.Start(sendMessageProcessInfo);
+                p.Dispose();
             }
             catch (Exception e)
             {

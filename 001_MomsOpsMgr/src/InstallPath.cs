@@ -19,13 +19,16 @@ namespace Moms_OpsMgr
 
                 // CreateSubKey opens the key for writing and creates it if absent; a missing value
                 // makes ToString throw and leaves path null.
-                RegistryKey rKey = lm.CreateSubKey(@"SOFTWARE\Pelvitia\");
-                string instPath = rKey.GetValue("OpsMgr_Path").ToString();
-                // The stored value ends with an "<END>" marker written by Wow64.setRegOperations;
-                // IndexOf returning -1 makes Remove throw, which is caught here.
-                int indexEnd = instPath.IndexOf("<END>", 0);
-                path = instPath.Remove(indexEnd);
-                rKey.Close();
+                // The key is closed on leaving this block, also when a missing value throws.
+                using (RegistryKey rKey = lm.CreateSubKey(@"SOFTWARE\Pelvitia\"))
+                {
+                    string instPath = rKey.GetValue("OpsMgr_Path").ToString();
+                    // The stored value ends with an "<END>" marker written by Wow64.setRegOperations;
+                    // IndexOf returning -1 makes Remove throw, which is caught here.
+                    int indexEnd = instPath.IndexOf("<END>", 0);
+                    path = instPath.Remove(indexEnd);
+                    rKey.Close();
+                }
 
                 lm.Close();
             }

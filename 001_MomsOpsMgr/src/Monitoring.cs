@@ -76,14 +76,14 @@ namespace Moms_OpsMgr
             // up after about 100 seconds.
             int connectionCounter = 1;
             int maxConnectionCounter = 10;
-            while (!flag && connectionCounter <= maxConnectionCounter)
+            // A stop or pause during the lookup ends it, and the loop below is skipped.
+            while (!flag && connectionCounter <= maxConnectionCounter && this.servSwitch)
             {
                 id = alertSender.searchConnectorIdByName("Systemwalker OpsMgr Connector");              //[メソッド]コネクタのIDを取得
                 if (id != null)
                 {
                     connectorId = new Guid(id);
                     flag = true;
-                    this.servSwitch = true;
                 }
                 else
                 {
@@ -93,14 +93,16 @@ namespace Moms_OpsMgr
                 }
             }
 
-            // The counter stays within the limit only when the connector was found.
+            // The counter stays within the limit only when the connector was found or a stop came
+            // first.
             if(connectionCounter <= maxConnectionCounter){
                 servEndFlag = false;
             }else{
                 log.write(System.DateTime.Now + " MonitoringAlert: !! ERROR !! Not found connector (timeout)  \r\n");
                 elog.error("コネクタ\"Systemwalker OpsMgr Connector\"が見つかりませんでした。サービスを停止します。", 2);
-                // servSwitch is still false here, so the loop below is skipped and servEndFlag
-                // ends up true.
+                // servSwitch is cleared here, so the loop below is skipped and servEndFlag ends up
+                // true.
+                this.servSwitch = false;
                 this.stop();
             }
 
@@ -143,6 +145,11 @@ namespace Moms_OpsMgr
             // OnStop.
             scc.stop("Systemwalker OpsMgr Adapter");
             log.write(System.DateTime.Now + " MonitoringAlert: Stop service ... OK\r\n");
+        }
+
+        internal void switchOn()
+        {
+            servSwitch = true;
         }
 
         internal void switchOff()

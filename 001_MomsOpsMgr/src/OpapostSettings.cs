@@ -35,12 +35,12 @@ namespace Moms_OpsMgr
         internal OpapostSettings()
         {
             RegistryKey guiDataDir = Registry.LocalMachine;
-            // CreateSubKey opens the key, or creates it empty, under the Wow6432Node view of HKLM.
-            // It needs write access to the machine hive; the installer runs the service as
-            // LocalSystem.
-            RegistryKey UAC64 = guiDataDir.CreateSubKey("SOFTWARE\\Wow6432Node\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\");
-            // If PathName is absent, GetValue returns null and ToString throws
-            // NullReferenceException out of the constructor.
+            // The agent's key is under the Wow6432Node view of HKLM on a 64-bit system, and under
+            // SOFTWARE itself on a 32-bit one.
+            RegistryKey UAC64 = guiDataDir.OpenSubKey("SOFTWARE\\Wow6432Node\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\")
+                ?? guiDataDir.OpenSubKey("SOFTWARE\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\");
+            // If the key or PathName is absent, ToString throws NullReferenceException out of the
+            // constructor.
             this.opaPath = UAC64.GetValue("PathName").ToString() + "\\bin\\opapost2.exe";
             UAC64.Close();
         }

@@ -138,6 +138,7 @@ namespace Moms_OpsMgr
                 psInfo.RedirectStandardInput = false;
                 psInfo.RedirectStandardOutput = true;
                 System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psInfo);
+                proc.StandardOutput.ReadToEnd();     // The output is drained so that the tool never waits on a full pipe.
                 proc.WaitForExit();     //実行完了を待つ
                 proc.Refresh();         //プロセスのリソースを再取得する
                 proc.Close();
@@ -164,6 +165,7 @@ namespace Moms_OpsMgr
                 psInfo.RedirectStandardInput = false;
                 psInfo.RedirectStandardOutput = true;
                 System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psInfo);
+                proc.StandardOutput.ReadToEnd();     // The output is drained so that the tool never waits on a full pipe.
                 proc.WaitForExit();     //実行完了を待つ
                 proc.Refresh();         //プロセスのリソースを再取得する
                 proc.Close();

@@ -113,10 +113,10 @@ namespace Moms_OpsMgr
         {
             uint hkey = openRegistry();
             string buf = readRegistry(hkey, keyName);
+            closeRegistry(hkey);
             // Throws if the marker is missing, e.g. for a value not written by setRegOperations.
             int indexEnd = buf.IndexOf("<END>", 0);
             string path = buf.Remove(indexEnd);
-            closeRegistry(hkey);
 
             return (path);
         }

@@ -81,6 +81,7 @@ namespace Moms_OpsMgr
         {
             // Monitoring runs on its own thread so OnStart returns to the service controller
             // promptly. The connector lookup alone can take about 100 seconds.
+            this.monitoring.switchOn();
             Thread thread = new Thread(new ThreadStart(this.servProc));
             thread.Start();
         }
@@ -131,8 +132,9 @@ namespace Moms_OpsMgr
 
         protected override void OnContinue()
         {
-            // This starts the same Monitoring again. It re-reads settings and looks up the
-            // connector anew, which sets servSwitch back to true.
+            // This starts the same Monitoring again with servSwitch back to true. It re-reads
+            // settings and looks up the connector anew.
+            this.monitoring.switchOn();
             Thread thread = new Thread(new ThreadStart(this.servProc));
             thread.Start();
         }
@@ -159,6 +161,8 @@ namespace Moms_OpsMgr
                 catch (SdkServiceNotInitializedException)               //OpsMgrのSDKサーバが開始されていない場合のエラー対応
                 {
                     errCount++;
+                    // The loop is not running while this waits, so a stop or pause need not wait.
+                    monitoring.setServEndFlag();
                     Thread.Sleep(10000);
                 }
                 catch (Exception e)                                    //予期しないエラーが出た場合はとりあえずサービスを止める
@@ -175,17 +179,18 @@ namespace Moms_OpsMgr
                     monitoring.setServEndFlag();
                     flag = true;
                     exceptionFlag = true;
-                    // With exceptionFlag set, OnStop skips waiting and only writes its stop line.
-                    this.OnStop();
+                    // The service is stopped by name. With exceptionFlag set, its OnStop skips waiting
+                    // and only writes its stop line.
+                    scc.stop(this.ServiceName);
                 }
             }
 
-            if (errCount >= maxErrCount)
+            if (errCount > maxErrCount)
             {
                     elog.error("\"OpsMgr SDK Server\"が初期化されていません。サービスを停止します。",6);
                     monitoring.setServEndFlag();
                     exceptionFlag = true;
-                    this.OnStop();
+                    scc.stop(this.ServiceName);
             }
         }
     }

@@ -40,9 +40,8 @@ namespace moms_connector
         /*メイン  処理振り分け*/
         public static void Main(string[] args)
         {
-            // With no arguments at all this throws before any handler is in place, so nothing is
-            // logged or shown.
-            string command = args[0];      /*第一引数　実行する処理を指定*/
+            // With no arguments at all command is null, and the missing 2nd argument is reported.
+            string command = args.Length > 0 ? args[0] : null;      /*第一引数　実行する処理を指定*/
             string param;                  /*第二引数　要求パラメータ格納*/
             Eventlog elog = new Eventlog();/*イベントログ出力用モジュール*/ 
 
