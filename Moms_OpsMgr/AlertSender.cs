@@ -50,9 +50,8 @@ namespace Moms_OpsMgr
         internal string searchConnectorIdByName(string connectorName)
         {
             log.write(DateTime.Now + " SearchConnector: ********** Search connector ********** \r\n");
-            ReadOnlyCollection<MonitoringConnector> mc;
-            mc = omcf.GetMonitoringConnectors();
-            foreach (MonitoringConnector monitoringConnector in mc)
+            ReadOnlyCollection<MonitoringConnector> connectors = omcf.GetMonitoringConnectors();
+            foreach (MonitoringConnector monitoringConnector in connectors)
             {
                 if (monitoringConnector.Name == connectorName)
                 {
@@ -76,10 +75,8 @@ namespace Moms_OpsMgr
 
         internal void sendAlertInfo(Guid connectorId)
         {
-            MonitoringConnector monitoringConnector;
-            monitoringConnector = omcf.GetMonitoringConnector(connectorId);
-            ReadOnlyCollection<ConnectorMonitoringAlert> connectorMonitoringAlerts;
-            connectorMonitoringAlerts = monitoringConnector.GetMonitoringAlerts();
+            MonitoringConnector monitoringConnector = omcf.GetMonitoringConnector(connectorId);
+            ReadOnlyCollection<ConnectorMonitoringAlert> connectorMonitoringAlerts = monitoringConnector.GetMonitoringAlerts();
             // Read on every call, so a changed console address takes effect on the next poll; an
             // empty value yields "URL not found" in the message.
             webConsoleUrl = mg.GetAdministration().Settings.GetDefaultValue(Microsoft.EnterpriseManagement.Administration.Settings.NotificationServer.WebAddresses.WebConsole);
@@ -96,9 +93,7 @@ namespace Moms_OpsMgr
                 List<ConnectorMonitoringAlert> sentAlerts = new List<ConnectorMonitoringAlert>();
                 for (int i = 0; i < connectorMonitoringAlerts.Count; i++)
                 {
-                    MonitoringAlert monitoringAlert;
-                    monitoringAlert = connectorMonitoringAlerts[i];
-                    if (! sendOpapost(monitoringAlert)) sentAlerts.Add(connectorMonitoringAlerts[i]);
+                    if (! sendOpapost(connectorMonitoringAlerts[i])) sentAlerts.Add(connectorMonitoringAlerts[i]);
                 }
                 log.write(DateTime.Now + " GetAlert       : AcknowledgeMonitoringAlerts " + sentAlerts.Count.ToString() + " alert(s) \r\n");
                 monitoringConnector.AcknowledgeMonitoringAlerts(sentAlerts.AsReadOnly());
@@ -113,8 +108,8 @@ namespace Moms_OpsMgr
         {
             OpapostSettings opapostSettings = new OpapostSettings();
             StringBuilder sendMessage = new StringBuilder();
-            StringBuilder sendMessage2 = new StringBuilder();
-            StringBuilder sendMessage3 = new StringBuilder();
+            StringBuilder sendMessageTail = new StringBuilder();
+            StringBuilder arguments = new StringBuilder();
             string Severity;
             switch (alert.Severity)
             {
@@ -169,13 +164,13 @@ namespace Moms_OpsMgr
                 // Doubles any backslashes before a quote and escapes the quote, so the text stays
                 // one argument inside the surrounding double quotes of the command line.
                 string alertName = Regex.Replace(alert.Name, "(\\\\*)\"", "$1$1\\\"");
-                string alertNameSafetyString = stringDelete(Severity + " : " + alertName, 2048 - suffixLength);
+                string alertNameSafetyString = truncate(Severity + " : " + alertName, 2048 - suffixLength);
                 opapostSettings.OpaMsgtext = alertNameSafetyString + " : " + AlertWebConsoleUrl;
             }
             else
             {
                 string alertDescription = Regex.Replace(alert.Description, "(\\\\*)\"", "$1$1\\\"");
-                string alertDescriptionSafetyString = stringDelete(Severity + " : " + alertDescription, 2048 - suffixLength);
+                string alertDescriptionSafetyString = truncate(Severity + " : " + alertDescription, 2048 - suffixLength);
                 opapostSettings.OpaMsgtext = alertDescriptionSafetyString + " : " + AlertWebConsoleUrl;
             }
             sendMessage.Append("\"" + opapostSettings.OpaDatatype + "\" ");
@@ -194,15 +189,14 @@ namespace Moms_OpsMgr
             sendMessage.Append("\"" + opapostSettings.OpaVoicenum + "\" ");
             sendMessage.Append("\"" + opapostSettings.OpaBlocknum + "\" ");
 
-            sendMessage2.Append("\"" + opapostSettings.OpaHappentime + "\" ");
-            sendMessage2.Append("\"" + opapostSettings.OpaDomkey + "\" ");
-            sendMessage2.Append("\"" + opapostSettings.OpaHostflg + "\" ");
-            sendMessage2.Append("\"" + TimeFormConverter(alert.TimeRaised) + "\" ");
-            sendMessage2.Append("\"0.0.0.0\"");
+            sendMessageTail.Append("\"" + opapostSettings.OpaHappentime + "\" ");
+            sendMessageTail.Append("\"" + opapostSettings.OpaDomkey + "\" ");
+            sendMessageTail.Append("\"" + opapostSettings.OpaHostflg + "\" ");
+            sendMessageTail.Append("\"" + TimeFormConverter(alert.TimeRaised) + "\" ");
+            sendMessageTail.Append("\"0.0.0.0\"");
             string idString = alert.Id.ToString();
             string nameString = alert.Name;
-            bool checkResult;
-            checkResult = idData.check(idString);
+            bool checkResult = idData.check(idString);
             log.write(DateTime.Now + " SendAlert      :           Id check : " + checkResult + "\r\n");
             log.write(DateTime.Now + " SendAlert      :           ***** Send Alert Info ***** \r\n");
             // New alerts are sent once with code 0x0000 and their id stored; a repeat poll of the
@@ -211,10 +205,10 @@ namespace Moms_OpsMgr
             {
                 if (! checkResult )
                 {
-                    sendMessage3.Append(sendMessage.ToString());
-                    sendMessage3.Append("\"0x0000\" ");
-                    sendMessage3.Append(sendMessage2.ToString());
-                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    arguments.Append(sendMessage.ToString());
+                    arguments.Append("\"0x0000\" ");
+                    arguments.Append(sendMessageTail.ToString());
+                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, arguments.ToString());
                     if (! resultOpapost) idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
                     return resultOpapost;
@@ -226,30 +220,30 @@ namespace Moms_OpsMgr
                 // sends a raise and then a close so the receiver always sees a pair.
                 if (checkResult)
                 {
-                    sendMessage3.Append(sendMessage.ToString());
-                    sendMessage3.Append("\"0x8100\" ");
-                    sendMessage3.Append(sendMessage2.ToString());
-                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    arguments.Append(sendMessage.ToString());
+                    arguments.Append("\"0x8100\" ");
+                    arguments.Append(sendMessageTail.ToString());
+                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, arguments.ToString());
                     if (! resultOpapost) idData.remove(idString);
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
                     return resultOpapost;
                 }
                 else
                 {
-                    sendMessage3.Append(sendMessage.ToString());
-                    sendMessage3.Append("\"0x0000\" ");
-                    sendMessage3.Append(sendMessage2.ToString());
-                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    arguments.Append(sendMessage.ToString());
+                    arguments.Append("\"0x0000\" ");
+                    arguments.Append(sendMessageTail.ToString());
+                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, arguments.ToString());
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
                     log.write(DateTime.Now + " SendAlert      :           ********** \r\n");
                     // Pause between the raise and the close for the same key, since commandOpapost
                     // starts the process without waiting for it.
                     System.Threading.Thread.Sleep(500);
-                    sendMessage3 = new StringBuilder();
-                    sendMessage3.Append(sendMessage.ToString());
-                    sendMessage3.Append("\"0x8100\" ");
-                    sendMessage3.Append(sendMessage2.ToString());
-                    resultOpapost |= commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    arguments = new StringBuilder();
+                    arguments.Append(sendMessage.ToString());
+                    arguments.Append("\"0x8100\" ");
+                    arguments.Append(sendMessageTail.ToString());
+                    resultOpapost |= commandOpapost(opapostSettings.OpaPath, arguments.ToString());
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
                     return resultOpapost;
                 }
@@ -258,10 +252,10 @@ namespace Moms_OpsMgr
             {
                 if (! checkResult)
                 {
-                    sendMessage3.Append(sendMessage.ToString());
-                    sendMessage3.Append("\"0x0000\" ");
-                    sendMessage3.Append(sendMessage2.ToString());
-                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, sendMessage3.ToString());
+                    arguments.Append(sendMessage.ToString());
+                    arguments.Append("\"0x0000\" ");
+                    arguments.Append(sendMessageTail.ToString());
+                    bool resultOpapost = commandOpapost(opapostSettings.OpaPath, arguments.ToString());
                     if (! resultOpapost) idData.write(idString, nameString, TimeFormConverter(alert.TimeRaised));
                     log.write(DateTime.Now + " SendAlert      :           SendAlert Error : " + resultOpapost + "\r\n");
                     return resultOpapost;
@@ -306,9 +300,9 @@ namespace Moms_OpsMgr
             return Regex.Replace(escaped, "(\\\\+)\\z", "$1$1");
         }
 
-        private string TimeFormConverter(DateTime TimeRaised)
+        private string TimeFormConverter(DateTime timeRaised)
         {
-            return TimeRaised.ToLocalTime().ToString("yyyyMMddHHmmss");
+            return timeRaised.ToLocalTime().ToString("yyyyMMddHHmmss");
         }
 
         private string getAlertWebConsoleUrl(MonitoringAlert alert)
@@ -329,12 +323,11 @@ namespace Moms_OpsMgr
         /// Cuts by character count, not bytes; Math.Max guards a negative limit when severity and
         /// URL alone exceed 2048.
         /// </summary>
-        private string stringDelete(string message, int maxNum)
+        private string truncate(string message, int maxLength)
         {
-            int messageLength = message.Length;
-            if (messageLength > maxNum)
+            if (message.Length > maxLength)
             {
-                message = message.Remove(Math.Max(maxNum, 0));
+                message = message.Remove(Math.Max(maxLength, 0));
                 elog.info("アラートのメッセージが2048バイトを超えています。", 2);
                 return message;
             }
