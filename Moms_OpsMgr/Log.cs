@@ -13,11 +13,11 @@ namespace Moms_OpsMgr
     {
 
         /*定数*/
-        private static bool errorFlag = true;
-        private long fileSize;          //ログファイルのサイズの閾値
+        private static bool writable = true;
+        private long maxFileSize;          //ログファイルのサイズの閾値
         private string installDirectoryPath;
-        public string oldPath;
-        private string newPath;
+        public string logPath;
+        private string bakPath;
         private Eventlog elog;
 
         internal Log(string index)   //使用:メソッドを呼ぶ度、コンストラクタで初期化　ログファイルをファイルサイズに応じて切り替えを行うメソッド
@@ -25,11 +25,11 @@ namespace Moms_OpsMgr
             this.elog = new Eventlog();
             // 1024000 bytes is 1000 KiB. Size is checked after each write, so the file can exceed
             // it by one message before rotating.
-            this.fileSize = 1024000;             //=1MB /使用：ログファイルの空きを調べるメソッド
+            this.maxFileSize = 1024000;             //=1MB /使用：ログファイルの空きを調べるメソッド
             InstallPath install = new InstallPath("Write Logfile (Index: " + index + " )");
             this.installDirectoryPath = install.returnPath;
-            this.oldPath = this.installDirectoryPath + "OpsMgrAdapterLog.txt";
-            this.newPath = this.installDirectoryPath + "OpsMgrAdapterLog.txt.bak";
+            this.logPath = this.installDirectoryPath + "OpsMgrAdapterLog.txt";
+            this.bakPath = this.installDirectoryPath + "OpsMgrAdapterLog.txt.bak";
         }
 
 
@@ -39,7 +39,7 @@ namespace Moms_OpsMgr
         /// </summary>
         internal long fileSizeCheck()
         {
-            System.IO.FileInfo fileInfo = new System.IO.FileInfo(oldPath);
+            System.IO.FileInfo fileInfo = new System.IO.FileInfo(logPath);
             // This throws FileNotFoundException if the log file is missing. write creates the file
             // before calling change.
             return fileInfo.Length;
@@ -50,7 +50,7 @@ namespace Moms_OpsMgr
         internal void make()
         {
             Encoding sjisEnc = Encoding.GetEncoding("Shift_JIS");
-            StreamWriter sw = new StreamWriter(oldPath, false, sjisEnc);
+            StreamWriter sw = new StreamWriter(logPath, false, sjisEnc);
             sw.Close();
         }
 
@@ -80,12 +80,12 @@ namespace Moms_OpsMgr
         internal long change()
         {
             long fileSizeNow = this.fileSizeCheck();
-            if (fileSizeNow > this.fileSize)           //ログファイルの取り替え
+            if (fileSizeNow > this.maxFileSize)           //ログファイルの取り替え
             {
-                this.rename(this.oldPath, this.newPath);          //使用：ファイルのリネームするメソッド          
+                this.rename(this.logPath, this.bakPath);          //使用：ファイルのリネームするメソッド          
                 this.make();                                      //使用：ログファイルを作成する
 
-                elog.info("ログファイルを切り替えました。現行のログファイルは \""+this.newPath+"\" に保存されました。",3);
+                elog.info("ログファイルを切り替えました。現行のログファイルは \""+this.bakPath+"\" に保存されました。",3);
             }
 
             return fileSizeNow;
@@ -97,13 +97,13 @@ namespace Moms_OpsMgr
         /// <param name="message">書き込む文字列</param>
         internal void write(string message)
         {
-            if (errorFlag)
+            if (writable)
             {
                 try
                 {
 
                     Encoding sjisEnc = Encoding.GetEncoding("Shift_JIS");
-                    StreamWriter sw = new StreamWriter(this.oldPath, true, sjisEnc);
+                    StreamWriter sw = new StreamWriter(this.logPath, true, sjisEnc);
 
                     sw.Write(message);
                     sw.Close();
@@ -116,7 +116,7 @@ namespace Moms_OpsMgr
                     // This is cleared before stopping, because stopping builds a Monitoring and
                     // writes log lines. If writing kept failing, those lines would re-enter this
                     // catch endlessly.
-                    errorFlag = false;
+                    writable = false;
                     Monitoring monitoring = new Monitoring();
                     monitoring.stop();
                 }
