@@ -9,7 +9,7 @@ namespace Moms_OpsMgr
         Eventlog elog;
         string path;
 
-        internal InstallPath(string key)
+        internal InstallPath(string caller)
         {
             elog = new Eventlog();
 
@@ -34,7 +34,7 @@ namespace Moms_OpsMgr
             }
             catch (Exception ex)
             {
-                elog.error("インストールディレクリの取得中にエラーが発生しました。\r\nエラーの詳細は以下のとおりです。\r\n" + key + "\r\n" + ex.Message, 1);
+                elog.error("インストールディレクリの取得中にエラーが発生しました。\r\nエラーの詳細は以下のとおりです。\r\n" + caller + "\r\n" + ex.Message, 1);
             }
         }
 

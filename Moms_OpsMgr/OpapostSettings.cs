@@ -34,15 +34,15 @@ namespace Moms_OpsMgr
 
         internal OpapostSettings()
         {
-            RegistryKey guiDataDir = Registry.LocalMachine;
+            RegistryKey localMachine = Registry.LocalMachine;
             // The agent's key is under the Wow6432Node view of HKLM on a 64-bit system, and under
             // SOFTWARE itself on a 32-bit one.
-            RegistryKey UAC64 = guiDataDir.OpenSubKey("SOFTWARE\\Wow6432Node\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\")
-                ?? guiDataDir.OpenSubKey("SOFTWARE\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\");
+            RegistryKey agentKey = localMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\")
+                ?? localMachine.OpenSubKey("SOFTWARE\\Pelvitia\\MpWalker\\CurrentVersion\\MpOpagt\\");
             // If the key or PathName is absent, ToString throws NullReferenceException out of the
             // constructor.
-            this.opaPath = UAC64.GetValue("PathName").ToString() + "\\bin\\opapost2.exe";
-            UAC64.Close();
+            this.opaPath = agentKey.GetValue("PathName").ToString() + "\\bin\\opapost2.exe";
+            agentKey.Close();
         }
 
         internal string OpaPath { get { return opaPath; } }

@@ -18,8 +18,8 @@ namespace Moms_OpsMgr
         {
             this.log = new Log("Settings");
             this.elog = new Eventlog();
-            InstallPath you = new InstallPath("Read INI file");
-            this.reader = new ReadWriteIni(you.returnPath + "settings.ini");
+            InstallPath installPath = new InstallPath("Read INI file");
+            this.reader = new ReadWriteIni(installPath.returnPath + "settings.ini");
         }
 
         /// <summary>
@@ -38,8 +38,7 @@ namespace Moms_OpsMgr
 
             // A leading '0' is rejected before parsing. So "05000" and "0" both become 5000, even
             // though int.Parse would accept them.
-            bool flag = zeroHeadCheck(data);
-            if (flag == true)
+            if (zeroHeadCheck(data))
             {
                 data = "5000";
                 elog.info("\"settings.ini\"で指定された\"PoolingInterval\"の設定値の入力形式が正しくありません。デフォルト値\"PoolingInterval=5000\"を設定しました。", 4);
@@ -73,8 +72,7 @@ namespace Moms_OpsMgr
             int nSize = 2;
             string data = this.reader.ReadIniStr(section, "2", key, nSize);
 
-            bool flag = zeroHeadCheck(data);
-            if (flag == true)
+            if (zeroHeadCheck(data))
             {
                 data = "2";
                 elog.info("\"settings.ini\"で指定された\"Language\"の設定値の入力形式が正しくありません。デフォルト値\"Langage=2\"を設定しました。", 7);
@@ -105,10 +103,9 @@ namespace Moms_OpsMgr
         /// <para> false : 先頭に0がない場合の返り</para></returns>
         private bool zeroHeadCheck(string inputValue)
         {
-            // An empty value has no first character, so top[0] throws IndexOutOfRangeException.
-            // Monitoring.start catches this and uses the default.
-            char[] top = inputValue.ToCharArray();
-            if (top[0] == '0')
+            // An empty value has no first character, so inputValue[0] throws
+            // IndexOutOfRangeException. Monitoring.start catches this and uses the default.
+            if (inputValue[0] == '0')
             {
                return true;
             }
