@@ -71,19 +71,19 @@ namespace Moms_OpsMgr
 
             string id;
 
-            bool flag = false;
+            bool connectorFound = false;
             // The connector lookup is tried up to 10 times, 10 seconds apart, so the service gives
             // up after about 100 seconds.
             int connectionCounter = 1;
             int maxConnectionCounter = 10;
             // A stop or pause during the lookup ends it, and the loop below is skipped.
-            while (!flag && connectionCounter <= maxConnectionCounter && this.servSwitch)
+            while (!connectorFound && connectionCounter <= maxConnectionCounter && this.servSwitch)
             {
                 id = alertSender.searchConnectorIdByName("Systemwalker OpsMgr Connector");              //[メソッド]コネクタのIDを取得
                 if (id != null)
                 {
                     connectorId = new Guid(id);
-                    flag = true;
+                    connectorFound = true;
                 }
                 else
                 {

@@ -145,18 +145,18 @@ namespace Moms_OpsMgr
         /// </summary>
         private void servProc()
         {
-            bool flag = false;
+            bool finished = false;
             int errCount = 0;
             // errCount starts at 0 and the loop runs while it is at most 30, allowing up to 31
             // attempts 10 seconds apart.
             int maxErrCount = 30;  //30回トライ(30回目にエラーが発生しないかチェック。)
 
-            while (!flag && errCount <= maxErrCount)
+            while (!finished && errCount <= maxErrCount)
             {
                 try
                 {
                     monitoring.start();
-                    flag = true;
+                    finished = true;
                 }
                 catch (SdkServiceNotInitializedException)               //OpsMgrのSDKサーバが開始されていない場合のエラー対応
                 {
@@ -177,7 +177,7 @@ namespace Moms_OpsMgr
                     elog.error("予期しないエラーが発生しました。サービスを停止します。\r\nエラーの詳細は以下のとおりです。\r\n\r\n" + e.Message, 99);
                     // This releases any handler that is waiting for the loop to finish.
                     monitoring.setServEndFlag();
-                    flag = true;
+                    finished = true;
                     exceptionFlag = true;
                     // The service is stopped by name. With exceptionFlag set, its OnStop skips waiting
                     // and only writes its stop line.
