@@ -108,10 +108,8 @@ namespace Moms_OpsMgr
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(xmlPath);
-                XmlElement xEletop = xDoc.DocumentElement;
+                XmlElement root = xDoc.DocumentElement;
                 
-                XPathNavigator nav = xDoc.CreateNavigator();
-                XmlNamespaceManager nsm = new XmlNamespaceManager(xDoc.NameTable);
                 XmlNodeList nl = xDoc.SelectNodes("//Alert[@Id='" + alertId + "']");  //通知IDの検索
                 
                 if (nl.Count > 0)
@@ -119,9 +117,9 @@ namespace Moms_OpsMgr
                     // Every match is removed, so duplicate IDs are cleared together. Matches must
                     // be direct children of the root, as write creates them. A deeper match makes
                     // RemoveChild throw, and the catch stops the service.
-                    for (int i = 0; i <=  nl.Count - 1; i++)
+                    for (int i = 0; i < nl.Count; i++)
                     {
-                        xEletop.RemoveChild(nl.Item(i));
+                        root.RemoveChild(nl.Item(i));
                     }
                 }
                 
