@@ -34,17 +34,16 @@ namespace Moms_OpsMgr
             uint hkey = 0x80000002; // HKEY_LOCAL_MACHINE
             //以下パスは半角カナに対応していないので英字で記述している。
             string SubKey = @"SOFTWARE\Pelvitia";
-            uint Reservd = 0;
+            uint Reserved = 0;
             string ClassKey = null;
             uint dwOption = 0; // REG_OPTION_NON_VOLATILE
             // KEY_WOW64_64KEY makes a 32-bit process reach the 64-bit view of the key instead of
             // the redirected WOW6432Node view.
             uint samDesired = 0xF013F; // KEY_ALL_ACCESS | KEY_WOW64_64KEY
-            uint IpSecurityAttributes = 0;
+            uint lpSecurityAttributes = 0;
             uint phkResult = 0;
             uint lpdwDisposition = 0;
-            int err;
-            err = RegCreateKeyEx(hkey, SubKey, Reservd, ClassKey, dwOption, samDesired, IpSecurityAttributes, ref phkResult, ref lpdwDisposition);
+            RegCreateKeyEx(hkey, SubKey, Reserved, ClassKey, dwOption, samDesired, lpSecurityAttributes, ref phkResult, ref lpdwDisposition);
 
             return phkResult;
         }
@@ -57,8 +56,7 @@ namespace Moms_OpsMgr
             // Byte count assumes two bytes per character plus one, which covers the ANSI-converted
             // string and its terminator.
             uint cbData = (uint)((lpData.Length * 2) + 1);
-            int err;
-            err = RegSetValueEx(hkey, lpValueName, Reserved, dwType, lpData, cbData);
+            RegSetValueEx(hkey, lpValueName, Reserved, dwType, lpData, cbData);
         }
 
         private static string readRegistry(uint hkey, string lpValueName)
@@ -68,29 +66,24 @@ namespace Moms_OpsMgr
             // データ読み込み
             byte[] data = new byte[1024];
 
-            int err;
             // Reads at most 1024 bytes; longer values fail and leave the buffer zeroed, so no
             // "<END>" is found below.
-            err = RegQueryValueEx(hkey, lpValueName, System.IntPtr.Zero, ref pulType, ref data[0], ref pulSize);
+            RegQueryValueEx(hkey, lpValueName, System.IntPtr.Zero, ref pulType, ref data[0], ref pulSize);
 
             // Decoded with code page 932 to match the ANSI calls; the whole buffer is decoded,
             // trailing zeros included, so "<END>" marks the real end.
-            string strData = Encoding.GetEncoding(932).GetString(data);
-
-            return (strData);
+            return Encoding.GetEncoding(932).GetString(data);
         }
 
         private static void deleteRegistry(uint hkey, string lpValueName)
         {
             // キー値の削除
-            int err;
-            err = RegDeleteValue(hkey, lpValueName);
+            RegDeleteValue(hkey, lpValueName);
         }
 
         private static void closeRegistry(uint hkey)
         {
-            int err;
-            err = RegCloseKey(hkey);
+            RegCloseKey(hkey);
         }
 
         internal Eventlog elog;
