@@ -111,7 +111,7 @@ namespace Moms_OpsMgr
             Wow64 wow = new Wow64();
             path = wow.readRegOperations("OpsMgr_Path");         //32/64bit関係なく、指定したキーからパス"\"付きを読み出す
 
-            connector_path = path.ToString() + "moms_connectorCreater.exe";
+            connector_path = path + "moms_connectorCreater.exe";
 
             cleanupConnector();
 
@@ -131,7 +131,7 @@ namespace Moms_OpsMgr
             try     //コネクタの作成に失敗したとき、サービスはインストールさせたい
             {
                 ProcessStartInfo psInfo;
-                string args = "-s \"" + "" + "Systemwalker OpsMgr Connector" + "\"";
+                string args = "-s \"Systemwalker OpsMgr Connector\"";
                 psInfo = new ProcessStartInfo(connector_path, args);
                 psInfo.CreateNoWindow = true;
                 psInfo.UseShellExecute = false;
@@ -158,7 +158,7 @@ namespace Moms_OpsMgr
             try     
             {
                 ProcessStartInfo psInfo;
-                string args = "-c \"" + "" + "Systemwalker OpsMgr Connector" + "\"";
+                string args = "-c \"Systemwalker OpsMgr Connector\"";
                 psInfo = new ProcessStartInfo(connector_path, args);
                 psInfo.CreateNoWindow = true;
                 psInfo.UseShellExecute = false;

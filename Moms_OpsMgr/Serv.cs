@@ -23,15 +23,15 @@ namespace Moms_OpsMgr
                 // The name is quoted so names with spaces reach NET as one argument.
                 string args = "START \"" + serviceName + "\"";
 
-                ProcessStartInfo sendMessageProcessInfo = new ProcessStartInfo("NET", args);
-                sendMessageProcessInfo.CreateNoWindow = true;
-                sendMessageProcessInfo.UseShellExecute = false;
-                sendMessageProcessInfo.RedirectStandardInput = false;
+                ProcessStartInfo netProcessInfo = new ProcessStartInfo("NET", args);
+                netProcessInfo.CreateNoWindow = true;
+                netProcessInfo.UseShellExecute = false;
+                netProcessInfo.RedirectStandardInput = false;
                 // Output is redirected but never read, which hides the console text; a very large
                 // output could fill the pipe while WaitForExit blocks.
-                sendMessageProcessInfo.RedirectStandardOutput = true;
+                netProcessInfo.RedirectStandardOutput = true;
 
-                Process p = Process.Start(sendMessageProcessInfo);
+                Process p = Process.Start(netProcessInfo);
                 // Blocks until NET finishes; a nonzero exit code means the service did not reach
                 // the requested state, reported to the user here.
                 p.WaitForExit();
@@ -60,13 +60,13 @@ namespace Moms_OpsMgr
                 // Same process handling as start, with STOP in place of START.
                 string args = "STOP \"" + serviceName + "\"";
 
-                ProcessStartInfo sendMessageProcessInfo = new ProcessStartInfo("NET", args);
-                sendMessageProcessInfo.CreateNoWindow = true;
-                sendMessageProcessInfo.UseShellExecute = false;
-                sendMessageProcessInfo.RedirectStandardInput = false;
-                sendMessageProcessInfo.RedirectStandardOutput = true;
+                ProcessStartInfo netProcessInfo = new ProcessStartInfo("NET", args);
+                netProcessInfo.CreateNoWindow = true;
+                netProcessInfo.UseShellExecute = false;
+                netProcessInfo.RedirectStandardInput = false;
+                netProcessInfo.RedirectStandardOutput = true;
 
-                Process p = Process.Start(sendMessageProcessInfo);
+                Process p = Process.Start(netProcessInfo);
                 p.WaitForExit();
 
                 if (p.ExitCode != 0)
