@@ -49,7 +49,7 @@ namespace moms_connector
             // silently, because the only report has already been made here.
             try{
                 param = args[1];
-            }catch(Exception e){   /*第二引数が存在しない場合の処理*/
+            }catch(Exception){   /*第二引数が存在しない場合の処理*/
                 param = null;
                 System.Console.WriteLine("  The specification of 2nd argument is not correct");
                 elog.error("引数(2)の指定が正しくありません。", 101);
@@ -65,9 +65,9 @@ namespace moms_connector
                 }else if (command == "-c" && param != null){
                     program.cleanupConnector(param);
                 }else if (command == "-i" && param != null){
-                    program.connectorIntialized(param);
+                    program.connectorInitialized(param);
                 }else if (command == "-u" && param != null){
-                    program.connectorUnintialized(param);
+                    program.connectorUninitialized(param);
                 }else if (command == "-n" && param != null){
                     program.getConnectorInfo(param);
                 }else {
@@ -77,7 +77,7 @@ namespace moms_connector
                     }
                 }
             }
-            catch (ArgumentNullException e){
+            catch (ArgumentNullException){
                 // The name lookup returns null when nothing matches, and constructing a Guid from
                 // null throws ArgumentNullException. That is why this handler is reported as
                 // "connector not found".
@@ -152,7 +152,7 @@ namespace moms_connector
             System.Console.WriteLine("Cleanup connector \"" + connector.Name + "\" ...");
             // Subscriptions are checked before the protected-name test. The result is used only on
             // the delete path.
-            bool flag = checkSubscription(id); /*サブスクリプション見られた場合flag = true*/
+            bool hasSubscription = checkSubscription(id); /*サブスクリプション見られた場合hasSubscription = true*/
 
             // The built-in connector must never be deleted. It is matched by both its English and
             // Japanese names.
@@ -168,7 +168,7 @@ namespace moms_connector
                 
                 try{
                 /*サブスクリプションとコネクタの状態判定*/
-                if (flag == true){
+                if (hasSubscription){
                     deleteSubscription(id); /*サブスクリプションに関連づけられている場合は、コネクタ関連の設定を先に削除する*/
                    }
                 if (connector.Initialized == true){
@@ -190,7 +190,7 @@ namespace moms_connector
         }
         
         /*コネクタを動作中の状態へ変更*/
-        private void connectorIntialized(String connectorName)
+        private void connectorInitialized(String connectorName)
         {
             // An unknown name throws here, outside this method's own try block, so Main handles
             // it.
@@ -214,7 +214,7 @@ namespace moms_connector
         }
     
         /*コネクタを停止中の状態へ変更*/
-        private void connectorUnintialized(String connectorName)
+        private void connectorUninitialized(String connectorName)
         {
             // An unknown name throws here, outside this method's own try block, so Main handles
             // it.
